@@ -212,6 +212,8 @@ static class Ah
             {
                 Directory.CreateDirectory(Home());
                 File.WriteAllText(cfg, "{ }", new System.Text.UTF8Encoding(false));
+                m["config"] = "yes";
+                changed = true;
             }
         }
         finally

@@ -258,7 +258,7 @@ static class Engine {
     /// <summary>The full path of a WoW program running out of the game's own folder,
     /// or a short note naming it when its path cannot be read; null when no game is running.</summary>
     public static string RunningGame(string game) {
-        string prefix = Path.GetFullPath(game).TrimEnd('\\') + "\\";
+        string prefix = Path.GetFullPath(game).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         foreach (Process p in Process.GetProcesses()) {
             using (p) {
                 string name;
@@ -641,9 +641,9 @@ static class Engine {
         int count = 0;
         Directory.CreateDirectory(dst);
         foreach (string dir in Directory.GetDirectories(src, "*", SearchOption.AllDirectories))
-            Directory.CreateDirectory(Path.Combine(dst, dir.Substring(src.Length).TrimStart('\\')));   // slash trimmed: never rooted outside dst
+            Directory.CreateDirectory(Path.Combine(dst, dir.Substring(src.Length).TrimStart('\\', '/')));   // slash trimmed: never rooted outside dst
         foreach (string file in Directory.GetFiles(src, "*", SearchOption.AllDirectories)) {
-            File.Copy(file, Path.Combine(dst, file.Substring(src.Length).TrimStart('\\')), true);
+            File.Copy(file, Path.Combine(dst, file.Substring(src.Length).TrimStart('\\', '/')), true);
             count++;
             if (prog != null) prog("copy", Math.Min(count, total), total);
         }
@@ -673,7 +673,7 @@ static class Engine {
     /// before the run rewrites it.</summary>
     internal static void BackupFile(string game, string backup, string file) {
         string rel = file.Substring(Path.GetFullPath(game).TrimEnd('\\').Length);   // "\WTF\Account\..."
-        string tail = rel.TrimStart('\\');
+        string tail = rel.TrimStart('\\', '/');
         string dest = Path.Combine(backup, tail);
         Directory.CreateDirectory(Path.GetDirectoryName(dest));
         if (!File.Exists(dest)) File.Copy(file, dest);

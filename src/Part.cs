@@ -3,6 +3,36 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
+/// <summary>A drawn part of the window: paints through Render, double-buffered, over the window's background.</summary>
+internal abstract class Part : Control
+{
+    public readonly SetupForm F;
+
+    protected Part(SetupForm f)
+    {
+        F = f;
+        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
+            | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor, true);
+        BackColor = Color.Transparent;
+    }
+
+    public abstract void Render(Graphics g);
+
+    protected override void OnPaint(PaintEventArgs e) { Render(e.Graphics); }
+
+    /// <summary>A dotted ring around r while the part has the keyboard focus.</summary>
+    public void FocusRing(Graphics g, RectangleF r, float cut)
+    {
+        if (!Focused) return;
+        using (var p = Draw.CutPath(r, cut))
+        using (var pen = new Pen(Pal.Gold, F.LW))
+        {
+            pen.DashStyle = DashStyle.Dot;
+            g.DrawPath(pen, p);
+        }
+    }
+}
+
 /// <summary>Custom-drawn buttons: XP-style 3D pushbutton with keyboard and accessibility behavior.</summary>
 internal sealed class Btn : Part, IButtonControl
 {

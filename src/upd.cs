@@ -443,3 +443,6 @@ internal sealed class UpdResult {
     public string Dir;
     public string Mode = "install"; // install / notify / off-pc / off-game
 }
+
+// The mark beside a line of the done screen's list.
+internal enum Mark { Warn, Dot, Tick }
