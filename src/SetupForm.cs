@@ -152,7 +152,7 @@ internal sealed class SetupForm : Form
         }
         if (note != null) foreach (string s in note.Split('\n')) Add(s, Mark.Warn);
         if (p.AhVersion != null)
-            ah = Check("Auction prices: AHTip " + p.AhVersion, "With its price updater and hourly task", !o.NoAh);
+            ah = Check("Auction prices: AHTip " + p.AhVersion, "Price updater and hourly task in " + Ah.HomeShown(), !o.NoAh);
         if (p.HasUpdates)
             upd = Check(Upd.PlanLine, string.Join(". ", Upd.PlanSubs(facts.UpdMode, facts.NeedsAdmin)), !Upd.Off);
         bool ready = game != null && facts.Running == null;
