@@ -231,8 +231,7 @@ internal sealed class SetupForm : Form
         Page(error == null && res.Bad == 0 ? "XPedition " + p.Version + " is installed" : "Setup failed");
         if (error != null || res.Bad > 0)
         {
-            Add(error != null ? error.Message : res.Bad + " files did not copy correctly.", Mark.Warn);
-            Add(res.Changed ? "It stopped partway: the game folder is part done. Run setup again to finish." : "Nothing was changed.");
+            Failed(error != null ? error.Message : res.Bad + " files did not copy correctly.", res.Changed);
             if (res.MovedOld) Add("The older copy is in " + res.Backup);
         }
         else
@@ -254,6 +253,12 @@ internal sealed class SetupForm : Form
             }
         }
         Button("Close", (s, e) => Close());
+    }
+
+    void Failed(string why, bool changed)
+    {
+        Add(why, Mark.Warn);
+        Add(changed ? "It stopped partway: the game folder is part done. Run setup again to finish." : "Nothing was changed.");
     }
 
     bool RemoveAh() { return ah == null ? !o.KeepAh : ah.Checked; }
@@ -278,8 +283,7 @@ internal sealed class SetupForm : Form
         if (error != null)
         {
             Page("Setup failed");
-            Add(error.Message, Mark.Warn);
-            Add(res.Changed ? "It stopped partway: the game folder is part done. Run setup again to finish." : "Nothing was changed.");
+            Failed(error.Message, res.Changed);
         }
         else if (res.WentBackTo != null)
         {
