@@ -11,7 +11,7 @@ using System.Windows.Forms;
 internal sealed class SetupForm : Form
 {
     const float W = 600, H = 470;
-    public float S = 1, LW = 1, Sh = 1, CellRatio = 1.2f;
+    public float S, LW, Sh, CellRatio;
     public bool Busy;
     readonly Options o;
     readonly Payload p;
