@@ -13,6 +13,7 @@ internal abstract class Part : Control
         F = f;
         SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
             | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor, true);
+        SetStyle(ControlStyles.StandardClick, false);         // a part clicks from its own OnMouseUp, not twice
         BackColor = Color.Transparent;
     }
 

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -27,6 +29,7 @@ internal sealed class SetupForm : Form
     readonly List<Mark?> marks = new List<Mark?>();
     string stage;
     int done, total;
+    static readonly string[] Decided = { "/game", "/noah", "/keepah", "/noupdates", "/needadmin", "/ahhome", "/ahuser" };   // Elevate gives the copy these afresh
 
     public SetupForm(Options o)
     {
@@ -154,14 +157,16 @@ internal sealed class SetupForm : Form
         if (p.AhVersion != null)
             ah = Check("Auction prices: AHTip " + p.AhVersion, "Price updater and hourly task in " + Ah.HomeShown(), !o.NoAh);
         if (p.HasUpdates)
-            upd = Check(Upd.PlanLine, string.Join(". ", Upd.PlanSubs(facts.UpdMode, facts.NeedsAdmin)), !Upd.Off);
-        bool ready = game != null && facts.Running == null;
-        Btn install = Button("Install", Install);
-        install.Enabled = ready;
-        install.Shield = facts.NeedsAdmin;
-        if (facts.Installed != null || facts.AhRemovable) Button("Remove", Remove).Enabled = ready;
-        if (facts.Earlier != null) Button("Go back to " + facts.Earlier.Version, GoBack).Enabled = ready;
+            upd = Check(Upd.PlanLine, string.Join(". ", Upd.PlanSubs(facts.UpdMode, facts.NeedsAdmin || Upd.NeedAdmin)), !Upd.Off);
+        var writes = new List<Btn> { Button("Install", Install) };
+        if (facts.Installed != null || facts.AhRemovable) writes.Add(Button("Remove", Remove));
+        if (facts.Earlier != null) writes.Add(Button("Go back to " + facts.Earlier.Version, GoBack));
         Button("Choose folder", Choose);
+        foreach (Btn b in writes)
+        {
+            b.Enabled = game != null && facts.Running == null;
+            b.Shield = facts.NeedsAdmin;
+        }
     }
 
     void Choose(object sender, EventArgs e)
@@ -217,6 +222,7 @@ internal sealed class SetupForm : Form
     {
         bool withAh = ah != null && ah.Checked;
         if (upd != null) Upd.Off = !upd.Checked;
+        if (facts.NeedsAdmin) { Elevate(withAh ? p : null, withAh ? "" : " /noah"); return; }
         var res = new InstallResult();
         Work("Installing XPedition " + p.Version, () =>
         {
@@ -266,6 +272,7 @@ internal sealed class SetupForm : Form
     void Remove(object sender, EventArgs e)
     {
         bool withAh = RemoveAh();
+        if (facts.NeedsAdmin) { Elevate(null, withAh ? "" : " /keepah"); return; }
         var res = new RemoveResult();
         Work("Removing XPedition", () => Engine.Uninstall(game, Con.Say, false, res, withAh), error => Removed(res, error));
     }
@@ -273,9 +280,33 @@ internal sealed class SetupForm : Form
     void GoBack(object sender, EventArgs e)
     {
         bool withAh = RemoveAh();
+        if (facts.NeedsAdmin) { Elevate(null, withAh ? "" : " /keepah"); return; }
         EarlierCopy earlier = facts.Earlier;
         var res = new RemoveResult();
         Work("Going back to XPedition " + earlier.Version, () => Engine.GoBack(game, earlier, Con.Say, res, withAh), error => Removed(res, error));
+    }
+
+    /// <summary>Setup again with administrator rights, on this page's folder and choices; this window closes once it
+    /// has started. With ahState the key is saved first for the account that started setup, as the text mode does.</summary>
+    void Elevate(Payload ahState, string choice)
+    {
+        if (ahState != null) Ah.EnsureUserState(ahState, null, Con.Say);
+        var args = new StringBuilder();
+        foreach (string r in o.Raw)
+            if (Array.IndexOf(Decided, r.Split(':')[0].ToLowerInvariant()) < 0) args.Append('"').Append(r.Replace("\"", "")).Append("\" ");
+        args.Append("\"/game:").Append(game).Append("\" /needadmin \"/ahhome:").Append(Ah.Home()).Append("\" \"/ahuser:").Append(Ah.User()).Append('"').Append(choice);
+        if (upd != null ? !upd.Checked : Upd.Off) args.Append(" /noupdates");
+        try
+        {
+            Process.Start(new ProcessStartInfo(Assembly.GetExecutingAssembly().Location, args.ToString()) { Verb = "runas", UseShellExecute = true });
+            Close();
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            if (ahState != null) Ah.UndoUserState();
+            note = "Administrator rights were not given. Nothing was changed.";
+            Plan();
+        }
     }
 
     void Removed(RemoveResult res, Exception error)
