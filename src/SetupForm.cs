@@ -304,8 +304,11 @@ internal sealed class SetupForm : Form
         catch (System.ComponentModel.Win32Exception)
         {
             if (ahState != null) Ah.UndoUserState();
+            bool ahOn = ah != null && ah.Checked, updOn = upd != null && upd.Checked;   // the plan again keeps the page's choices
             note = "Administrator rights were not given. Nothing was changed.";
             Plan();
+            if (ah != null) ah.Checked = ahOn;
+            if (upd != null) upd.Checked = updOn;
         }
     }
 
