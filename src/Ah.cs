@@ -357,7 +357,7 @@ static class Ah
         // First run two minutes from now, so the price data appears without waiting
         // for the next full hour.
         DateTime firstRun = DateTime.Now.AddMinutes(2);
-        string first = firstRun.ToString("yyyy-MM-dd'T'HH:mm:ss");
+        string first = firstRun.ToString("yyyy-MM-dd'T'HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         string cmd = System.Security.SecurityElement.Escape("\"" + Path.Combine(app, "Run-Hidden.vbs") + "\"");
         return
             "<?xml version=\"1.0\" encoding=\"UTF-16\"?>\r\n" +

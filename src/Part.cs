@@ -153,6 +153,7 @@ internal sealed class Btn : Part, IButtonControl
             using (var bottom = new SolidBrush(en ? Pal.SteelLo : Pal.Hex(0x2F2D2B)))
                 g.FillRectangle(bottom, border.X, border.Bottom - 2 * cyb, border.Width, 2 * cyb);
             g.Clip = oldClip;
+            oldClip.Dispose();
         }
         var inner = RectangleF.Inflate(border, -2 * cyb, -2 * cyb);
         Draw.Cut(g, Color.Black, inner, Math.Max(0, 3 * S - 3 * cyb));
@@ -450,6 +451,7 @@ internal sealed class TilePart : Part
                 break;
         }
         g.Clip = old;
+        old.Dispose();
         // picture-number badge at the frame's corner
         var badge = Q(-1, -1, 16, 16);
         using (var brBack = new SolidBrush(Pal.DGold))

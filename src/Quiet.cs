@@ -201,11 +201,11 @@ static class Quiet
 		foreach (string r in o.Raw)
 		{
 			if (r.ToLowerInvariant().StartsWith("/log:")) continue;
-			args.Append('"').Append(r.Replace("\"", "")).Append("\" ");
+			args.Append(Arg(r.Replace("\"", ""))).Append(' ');
 		}
 		if (Ah.NoTask && !o.NoTask) args.Append("/notask ");
 		if (!o.NeedAdmin) args.Append("/needadmin ");
-		args.Append("\"/ahhome:").Append(Ah.Home()).Append("\" \"/ahuser:").Append(Ah.User()).Append("\" ");
+		args.Append(Arg("/ahhome:" + Ah.Home())).Append(" \"/ahuser:").Append(Ah.User()).Append("\" ");
 		args.Append("/quiet \"/log:").Append(log).Append('"');
 		try
 		{
@@ -227,5 +227,11 @@ static class Quiet
 			return 1;
 		}
 		finally { try { File.Delete(log); } catch (Exception) { } }
+	}
+
+	// One argument in quotes. Backslashes before the closing quote are doubled, or the last would escape it.
+	internal static string Arg(string s)
+	{
+		return "\"" + s + new string('\\', s.Length - s.TrimEnd('\\').Length) + "\"";
 	}
 }

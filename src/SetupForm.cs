@@ -294,7 +294,7 @@ internal sealed class SetupForm : Form
         var args = new StringBuilder();
         foreach (string r in o.Raw)
             if (Array.IndexOf(Decided, r.Split(':')[0].ToLowerInvariant()) < 0) args.Append('"').Append(r.Replace("\"", "")).Append("\" ");
-        args.Append("\"/game:").Append(game).Append("\" /needadmin \"/ahhome:").Append(Ah.Home()).Append("\" \"/ahuser:").Append(Ah.User()).Append('"').Append(choice);
+        args.Append("\"/game:").Append(game).Append("\" /needadmin ").Append(Quiet.Arg("/ahhome:" + Ah.Home())).Append(" \"/ahuser:").Append(Ah.User()).Append('"').Append(choice);
         if (upd != null ? !upd.Checked : Upd.Off) args.Append(" /noupdates");
         try
         {

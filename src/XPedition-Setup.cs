@@ -47,7 +47,7 @@ internal static class Program
                 case "/remove": o.Remove = true; break;
                 case "/goback": o.GoBack = true; break;
                 case "/failat": o.FailAt = value; break;
-                case "/keepbackups": int.TryParse(value, out o.KeepBackups); break;
+                case "/keepbackups": if (!int.TryParse(value, out o.KeepBackups)) o.KeepBackups = -1; break;
                 case "/keepah": o.KeepAh = true; break;
                 case "/noah": o.NoAh = true; break;
                 case "/notask": o.NoTask = true; break;

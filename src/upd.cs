@@ -87,7 +87,7 @@ internal static class Upd {
     // startup time, plus an hourly trigger that starts five minutes from now.
     static string TaskXml(string dir) {
         DateTime now = DateTime.Now;
-        string boundary = now.AddMinutes(5).ToString("yyyy-MM-dd'T'HH:mm:ss");
+        string boundary = now.AddMinutes(5).ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
         string user = SecurityElement.Escape(Ah.User());
         string runner = SecurityElement.Escape("\"" + Path.Combine(dir, "Run-Update.vbs") + "\"");
         return

@@ -1,4 +1,6 @@
+using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -49,7 +51,10 @@ public class QuietTests
         using (var g = new GameFolder())
         {
             string said;
-            Assert.Equal(0, g.Run(out said, "/quiet"));
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");     // a Buddhist-era calendar
+            try { Assert.Equal(0, g.Run(out said, "/quiet")); }
+            finally { CultureInfo.CurrentCulture = culture; }
             Assert.Contains("Checked: 2 files match.", said);
             Assert.Contains("## Version: 1.0.0", g.Text(Path.Combine(g.AddOns("XPedition"), "XPedition.toc")));
             Assert.True(File.Exists(Path.Combine(g.AddOns("XPedition"), "XP", "UpdateNotice.lua")));
@@ -69,6 +74,31 @@ public class QuietTests
 
             Assert.Contains("\"game\": \"" + g.Game + "\"", g.Text(Path.Combine(g.Home, "updates", "install.json")));
             Assert.Contains("\"seen\":{\"stable\":", g.Text(Path.Combine(g.Home, "updates", "state.json")));
+            foreach (string task in new[] { Path.Combine(g.Home, "app", "AHTip-task.xml"), Path.Combine(g.Home, "updates", "XPedition-Updates-task.xml") })
+                Assert.Contains("<StartBoundary>" + DateTime.Now.Year + "-", g.Text(task));
+        }
+    }
+
+    [Fact]
+    public void AFolderOnlyAnAdministratorCanWriteIsHandedWithItsSwitchesToAnElevatedCopy()
+    {
+        using (var g = new GameFolder())
+        {
+            string exe = Path.Combine(g.Root, "XPedition-Setup.exe"), addons = Path.Combine(g.Game, "Interface", "AddOns");
+            File.Copy(typeof(Program).Assembly.Location, exe);
+            Process.Start("chmod", "a-w " + addons).WaitForExit();          // root writes anyway: setup then runs as nobody
+            var run = new ProcessStartInfo(Engine.IsElevated() ? "runuser" : "mono", (Engine.IsElevated() ? "-u nobody -- mono " : "") + exe + " /quiet /noah /notask /game:" + g.Game + "\\\\");   // the folder with a backslash at its end
+            run.UseShellExecute = false;
+            run.RedirectStandardOutput = true;
+            using (Process setup = Process.Start(run))
+            {
+                string said = setup.StandardOutput.ReadToEnd();
+                setup.WaitForExit();
+                Process.Start("chmod", "u+w " + addons).WaitForExit();
+                Assert.Contains("This folder needs administrator rights. Asking Windows for them...", said);
+                Assert.Contains("This folder cannot be written to, even as administrator: " + g.Game, said);
+                Assert.Equal(1, setup.ExitCode);
+            }
         }
     }
 
