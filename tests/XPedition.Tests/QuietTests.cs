@@ -86,8 +86,10 @@ public class QuietTests
         {
             string exe = Path.Combine(g.Root, "XPedition-Setup.exe"), addons = Path.Combine(g.Game, "Interface", "AddOns");
             File.Copy(typeof(Program).Assembly.Location, exe);
-            Process.Start("chmod", "a-w " + addons).WaitForExit();          // root writes anyway: setup then runs as nobody
-            var run = new ProcessStartInfo(Engine.IsElevated() ? "runuser" : "mono", (Engine.IsElevated() ? "-u nobody -- mono " : "") + exe + " /quiet /noah /notask /game:" + g.Game + "\\\\");   // the folder with a backslash at its end
+            Process.Start("chmod", "a-w " + addons).WaitForExit();
+            bool root = Engine.IsElevated();                                  // root writes anyway: setup then runs as nobody
+            string given = " /quiet /noah /notask /game:" + g.Game + "\\\\";   // the folder with a backslash at its end
+            var run = new ProcessStartInfo(root ? "runuser" : "mono", (root ? "-u nobody -- mono " : "") + exe + given);
             run.UseShellExecute = false;
             run.RedirectStandardOutput = true;
             using (Process setup = Process.Start(run))
