@@ -18,7 +18,7 @@ static class Ah
     public static bool NoTask;                                // leave the hourly task untouched (tests)
     public static string HomeOverride;                        // --home= for tests; wins over the environment
     public static string UserOverride;                        // --user= for tests: who setup is running as
-    public static bool ShotMode;                              // screenshots: HomeReal stands in for Home
+    public static bool ShotMode;                              // screenshots: HomePrinted shows SampleHome
 
     public static string Home()
     {
@@ -35,13 +35,13 @@ static class Ah
     }
 
     /// <summary>The home folder as printed: in --shot mode this is the sample path.</summary>
-    public static string HomeReal() { return ShotMode ? SampleHome : Home(); }
+    public static string HomePrinted() { return ShotMode ? SampleHome : Home(); }
 
     /// <summary>What the folder line prints: the home folder, shortened.</summary>
-    public static string HomeShown() { return ShortPath(HomeReal()); }
+    public static string HomeShown() { return ShortPath(HomePrinted()); }
 
     /// <summary>What a printed command runs from: the app folder, in full.</summary>
-    public static string AppFull() { return HomeReal() + @"\app"; }
+    public static string AppFull() { return HomePrinted() + @"\app"; }
 
     /// <summary>A path with its first and last two parts kept and everything between them cut out.</summary>
     public static string ShortPath(string p)
