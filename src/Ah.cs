@@ -16,13 +16,13 @@ static class Ah
     public const string RunInFolder = "Run Save-BlizzardApiKey in this folder:";
 
     public static bool NoTask;                                // leave the hourly task untouched (tests)
-    public static string HomeOverride;                        // --home= for tests; wins over the environment
-    public static string UserOverride;                        // --user= for tests: who setup is running as
+    public static string HomeOverride;                        // /ahhome:, wins over the environment
+    public static string UserOverride;                        // /ahuser:, who setup is running as
     public static bool ShotMode;                              // screenshots: HomePrinted shows SampleHome
 
     public static string Home()
     {
-        // The override first, then RENTEFEN_AH_HOME, then %LOCALAPPDATA%\WoWForeverAH.
+        // The override first, then RENTEFEN_AH_HOME, then %LOCALAPPDATA%\QuadeVelAH.
         if (!string.IsNullOrEmpty(HomeOverride)) return Path.GetFullPath(HomeOverride);
         string env = Environment.GetEnvironmentVariable("RENTEFEN_AH_HOME");
         if (!string.IsNullOrEmpty(env)) return Path.GetFullPath(env);
@@ -34,7 +34,7 @@ static class Ah
         return Path.Combine(Home(), "app");
     }
 
-    /// <summary>The home folder as printed: in --shot mode this is the sample path.</summary>
+    /// <summary>The home folder as printed: with /shots: this is the sample path.</summary>
     public static string HomePrinted() { return ShotMode ? SampleHome : Home(); }
 
     /// <summary>What the folder line prints: the home folder, shortened.</summary>
@@ -677,7 +677,7 @@ static class Ah
         return n;
     }
 
-    // ---------------------------------------------------------------- /check
+    // ---------------------------------------------------------------- /checkonly
 
     /// <summary>What a real setup would do, and not what it does (checks never write).</summary>
     public static void CheckOnly(string game, Payload p, bool noAh, Action<string> say)

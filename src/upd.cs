@@ -421,7 +421,7 @@ internal static class Upd {
         } catch (Exception ex) { say("The update notice could not be written (" + ex.GetType().Name + ")."); }
     }
 
-    // For the plan screen: what an install of this folder would add, said in one
+    // For /checkonly: what an install of this folder would add, said in one
     // place, including whether a task of that name is already there.
     public static void CheckOnly(Payload p, Action<string> say) {
         if (!p.HasUpdates) return;
