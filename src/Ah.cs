@@ -96,8 +96,8 @@ static class Ah
     {
         if (!p.HasKey) return null;
         byte[] blob;
-        using (Stream must = Engine.PayloadStream())
-        using (ZipArchive zip = new ZipArchive(must, ZipArchiveMode.Read))
+        using (Stream payload = Engine.PayloadStream())
+        using (ZipArchive zip = new ZipArchive(payload, ZipArchiveMode.Read))
         {
             ZipArchiveEntry e = zip.GetEntry(KeyEntry);
             if (e == null) return null;
