@@ -348,7 +348,7 @@ static class Engine {
         try {
             var dirs = new List<string>(Directory.GetDirectories(game, "AddOns-replaced-*"));
             dirs.Sort(string.CompareOrdinal); dirs.Reverse();                   // the newest backup first: the names hold its time
-            bool zygorBack = Directory.Exists(
+            bool oldInGame = Directory.Exists(
                 Path.Combine(Path.Combine(Path.Combine(game, "Interface"), "AddOns"), OldAddonName));
             foreach (string d in dirs) {
                 string x = Path.Combine(d, AddonName);
@@ -357,7 +357,7 @@ static class Engine {
                     if (v.Length > 0 && v != installed) return new EarlierCopy { Backup = d, Name = AddonName, Version = v };
                 }
                 string o = Path.Combine(d, OldAddonName);
-                if (!zygorBack && Directory.Exists(o))
+                if (!oldInGame && Directory.Exists(o))
                     return new EarlierCopy { Backup = d, Name = OldAddonName, Version = TocVersion(Path.Combine(o, OldAddonName + ".toc")) };
             }
         } catch (Exception) { }
