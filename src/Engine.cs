@@ -107,7 +107,7 @@ static class Engine {
                         int cut = line.IndexOf("  ");
                         if (cut == 64) {
                             string f = line.Substring(66);
-                            if (f == "AHKey/key.dat")                          p.KeyHash = line.Substring(0, 64);
+                            if (f == Ah.KeyEntry)                              p.KeyHash = line.Substring(0, 64);
                             else if (f.StartsWith("AHTip/") || f.StartsWith("AHApp/"))
                                 p.AhManifest[f] = line.Substring(0, 64);
                             else if (f.StartsWith("XPUpdate/"))                p.UpdManifest[f] = line.Substring(0, 64);
@@ -133,7 +133,7 @@ static class Engine {
             using (ZipArchive zip = new ZipArchive(s, ZipArchiveMode.Read)) {
                 string root = Path.GetFullPath(temp) + Path.DirectorySeparatorChar;
                 foreach (ZipArchiveEntry e in zip.Entries) {
-                    if (e.FullName.EndsWith("/") || e.FullName == "AHKey/key.dat") continue;      // the key is not extracted
+                    if (e.FullName.EndsWith("/") || e.FullName == Ah.KeyEntry) continue;      // the key is not extracted
                     string dest = Path.GetFullPath(Path.Combine(temp, e.FullName.Replace('/', Path.DirectorySeparatorChar)));
                     if (!dest.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidOperationException("the payload holds a path outside its folder");

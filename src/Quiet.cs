@@ -99,7 +99,7 @@ static class Quiet
 				else
 					Say("  update XPedition " + installed + " to " + manifest.Version);
 			}
-			if (Directory.Exists(Path.Combine(addons, "RXPOnZygor")))
+			if (Directory.Exists(Path.Combine(addons, Engine.OldAddonName)))
 				Say("  move the earlier XPedition to a backup folder");
 			if (f.GuidesOff > 0 && other != null)
 				Say("  leave " + other + "'s folder as it is, and switch it off for each character that gets XPedition");
