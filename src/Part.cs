@@ -135,8 +135,8 @@ internal sealed class Btn : Part, IButtonControl
     {
         bool en = Enabled;
         bool dwn = en && (down || keyDown);
-        float S = F.S, LW = F.LW, M8 = F.Px(M);
-        var r = new RectangleF(M8, M8, Width - 2 * M8, Height - 2 * M8);
+        float S = F.S, LW = F.LW, margin = F.Px(M);
+        var r = new RectangleF(margin, margin, Width - 2 * margin, Height - 2 * margin);
         float cut = 4 * S;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         float cyb = Math.Max(1, (float)Math.Round(S));
@@ -158,11 +158,11 @@ internal sealed class Btn : Part, IButtonControl
         var inner = RectangleF.Inflate(border, -2 * cyb, -2 * cyb);
         Draw.Cut(g, Color.Black, inner, Math.Max(0, 3 * S - 3 * cyb));
         var face = RectangleF.Inflate(inner, -cyb, -cyb);
-        Color[] blue = !en ? new[] { Pal.Hex(0x4A4744), Pal.Hex(0x3C3A37), Pal.Hex(0x2F2D2B) }
+        Color[] fill = !en ? new[] { Pal.Hex(0x4A4744), Pal.Hex(0x3C3A37), Pal.Hex(0x2F2D2B) }
                      : dwn ? new[] { Pal.Hex(0x5E0000), Pal.Hex(0x500000), Pal.Hex(0x300000) }
                      : hover ? new[] { Pal.Hex(0x8C0A06), Pal.Hex(0x7A0402), Pal.Hex(0x4E0000) }
                      : Pal.BtnFace;
-        Draw.CutGrad(g, face, Math.Max(0, 3 * S - 4 * cyb), blue);
+        Draw.CutGrad(g, face, Math.Max(0, 3 * S - 4 * cyb), fill);
         g.PixelOffsetMode = PixelOffsetMode.Default;
         g.SmoothingMode = SmoothingMode.None;
         FocusRing(g, RectangleF.Inflate(r, 2 * LW + 0.5f, 2 * LW + 0.5f), cut + 2 * LW);
@@ -456,8 +456,8 @@ internal sealed class TilePart : Part
         var badge = Q(-1, -1, 16, 16);
         using (var brBack = new SolidBrush(Pal.DGold))
             g.FillEllipse(brBack, RectangleF.Inflate(badge, lw, lw));
-        using (var brOff = new SolidBrush(Pal.PinFill))
-            g.FillEllipse(brOff, badge);
+        using (var brPin = new SolidBrush(Pal.PinFill))
+            g.FillEllipse(brPin, badge);
         g.SmoothingMode = SmoothingMode.None;
         Draw.Str(g, (Pic + 1).ToString(), F.FontAt(11), Pal.Gold, badge.X, badge.Y, badge.Height, badge.Width, 0, 1);
 
