@@ -249,7 +249,7 @@ internal sealed class SetupForm : Form
             for (int i = 0; i < lines.Count; i++)
                 if (i == 0) Add(lines[i], m); else Add("  " + lines[i]);
             string[] captions = { "Start the game", "Log in with a character", "A welcome opens the first time", "/xpd shows the commands" };
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < captions.Length; i++)
             {
                 var t = new TilePart(this, i);
                 t.Set(captions[i]);
