@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -47,6 +48,21 @@ public class WindowTests
                 Assert.Contains("RXPGuides: enabled", g.Text(g.Lists));
                 Assert.False(Directory.Exists(Path.Combine(g.Home, "updates")));
             }
+        }
+    }
+
+    [Fact]
+    public void TheWindowsFaceDrawsItsText()
+    {
+        Faces.Load();
+        using (var bmp = new Bitmap(300, 40))
+        using (Graphics g = Graphics.FromImage(bmp))
+        using (var f = new Font(Faces.Family, 14, GraphicsUnit.Pixel))
+        {
+            g.Clear(Color.Black);
+            Draw.Str(g, "Install XPedition", f, Color.White, 4, 0, 40, 292);
+            int black = Color.Black.ToArgb();
+            Assert.True(Enumerable.Range(0, 300 * 40).Any(i => bmp.GetPixel(i % 300, i / 300).ToArgb() != black));
         }
     }
 
