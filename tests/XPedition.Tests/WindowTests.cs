@@ -62,7 +62,7 @@ public class WindowTests
             g.Clear(Color.Black);
             Draw.Str(g, "Install XPedition", f, Color.White, 4, 0, 40, 292);
             int black = Color.Black.ToArgb();
-            Assert.True(Enumerable.Range(0, 300 * 40).Any(i => bmp.GetPixel(i % 300, i / 300).ToArgb() != black));
+            Assert.True(Enumerable.Range(0, bmp.Width * bmp.Height).Any(i => bmp.GetPixel(i % bmp.Width, i / bmp.Width).ToArgb() != black));
         }
     }
 
